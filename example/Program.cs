@@ -79,7 +79,7 @@ while (!input.IsCompleted)
         var bubble = p.GetComponentsInChildren<TextMeshPro>().FirstOrDefault();
         Show(slot + " bubble", bubble != null ? "bubble over " + slot + ": " + bubble.text : "no bubble over " + slot, "no bubble over " + slot);
         var voice = p.GetComponentsInChildren<AudioSource>().FirstOrDefault(a => a.name == "TrumpParodyVoice" && a.isPlaying);
-        Show(slot + " voice", voice != null ? "voice " + voice.clip.name + " playing from " + slot + " in 3D" : slot + " silent", slot + " silent");
+        Show(slot + " voice", voice != null ? "voice " + voice.clip.name + " playing from " + slot + (voice.spatialBlend == 1 ? " in 3D" : "") : slot + " silent", slot + " silent");
     }
     Show("subtitle", GUI.Drawn.Count > 0 ? "your subtitle: " + GUI.Drawn.Last().text : "no subtitle", "no subtitle");
     Show("emote", "your emote: " + me.playerBodyAnimator.GetInteger("emoteNumber"), "your emote: 0");
