@@ -58,8 +58,6 @@ namespace UnityEngine
         public static implicit operator N.Vector3(Vector3 v) => new N.Vector3(v.x, v.y, v.z);
         public static implicit operator Vector3(N.Vector3 v) => new Vector3(v.X, v.Y, v.Z);
 
-        public override string ToString() => ToString("F2");
-
         public string ToString(string format) =>
             "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture)
             + ", " + z.ToString(format, CultureInfo.InvariantCulture) + ")";
