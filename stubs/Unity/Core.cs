@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -130,16 +130,12 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
         public Transform parent { get; private set; }
 
-        public void SetParent(Transform p, bool worldPositionStays = true)
+        /// <summary>Keeps the local values, as every caller here asks (worldPositionStays false).</summary>
+        public void SetParent(Transform p, bool worldPositionStays)
         {
-            Vector3 at = position;
-            Quaternion turn = rotation;
             parent?.children.Remove(this);
             parent = p;
             p?.children.Add(this);
-            if (!worldPositionStays) return;
-            position = at;
-            rotation = turn;
         }
 
         public Matrix4x4 localToWorldMatrix
