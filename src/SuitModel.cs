@@ -76,7 +76,7 @@ namespace TrumpParodyEmotes
                 {
                     var rgb = Vector(reader);
                     // Stored as displayed, so convert to the space the renderer works in
-                    model.colors[i] = new Color(rgb.x, rgb.y, rgb.z).gamma;
+                    model.colors[i] = new Color(rgb.x, rgb.y, rgb.z).linear;
                     
                     model.triangles[i] = new int[reader.ReadInt32()];
                     // Indices are read as 16-bit, so a submesh can address at most 65536 vertices.

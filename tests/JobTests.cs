@@ -72,6 +72,9 @@ namespace Tests
             var badges = new Renderer[] { me.playerBetaBadgeMesh, me.playerBadgeMesh.GetComponent<Renderer>() };
             Assert.All(body.Concat(badges), r => Assert.True(r.forceRenderingOff));
             Assert.All(body.Append(me.thisPlayerModelArms), r => Assert.Equal(World.Navy, World.Paint(r)));
+            // The suit's navy is stored as displayed and taken to linear space for the renderer.
+            var navy = SuitModel.Instance.Colors[0];
+            World.Near(new Vector3(0.01002f, 0.01739f, 0.06372f), new Vector3(navy.r, navy.g, navy.b));
 
             Look.For(me).Set(false, 0);
             Engine.Step();

@@ -169,11 +169,11 @@ namespace UnityEngine
         public static Color black => new Color(0, 0, 0);
         public static Color white => new Color(1, 1, 1);
 
-        /// <summary>From linear to gamma (sRGB) space.</summary>
-        public Color gamma => new Color(ToGamma(r), ToGamma(g), ToGamma(b), a);
+        /// <summary>From gamma (sRGB) to linear space.</summary>
+        public Color linear => new Color(ToLinear(r), ToLinear(g), ToLinear(b), a);
 
-        private static float ToGamma(float c) =>
-            c <= 0.0031308f ? c * 12.92f : 1.055f * (float)Math.Pow(c, 1 / 2.4) - 0.055f;
+        private static float ToLinear(float c) =>
+            c <= 0.04045f ? c / 12.92f : (float)Math.Pow((c + 0.055f) / 1.055f, 2.4);
     }
 
     public struct Rect
