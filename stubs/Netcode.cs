@@ -15,12 +15,12 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp = 2 }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { ReliableFragmentedSequenced = 4 }
 
     public class NetworkManager : MonoBehaviour
     {
@@ -190,7 +190,7 @@ namespace Unity.Netcode
         public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
-            NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
+            NetworkDelivery networkDelivery) =>
             manager.Send(messageName, clientId, messageStream.ToArray());
 
         internal void Deliver(string name, ulong sender, byte[] payload)

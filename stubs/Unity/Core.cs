@@ -40,7 +40,6 @@ namespace UnityEngine
 
         public int layer;
         public Transform transform { get; }
-        public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject(string name = "New Game Object")

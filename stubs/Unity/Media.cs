@@ -31,7 +31,7 @@ namespace UnityEngine
         }
     }
 
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public class AudioSource : Behaviour
     {
@@ -63,7 +63,7 @@ namespace UnityEngine
         public int GetInteger(string name) => integers.TryGetValue(name, out var v) ? v : 0;
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleCenter = 4 }
 
     public class GUIStyle
     {
@@ -118,7 +118,7 @@ namespace UnityEngine.Audio
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key { None, Space, Enter, Tab, Escape, F1 = 94, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
+    public enum Key { None, F1 = 94, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12 }
 
     public class KeyControl
     {

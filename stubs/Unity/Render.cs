@@ -194,14 +194,14 @@ namespace UnityEngine
         public float distance;
     }
 
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     public static class Physics
     {
         /// <summary>Sweeps a sphere against the enabled BoxColliders whose layer is in the mask and
         /// gives the nearest hit. A box the sphere starts in is not hit, as in Unity.</summary>
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
-            float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
             float best = float.PositiveInfinity;
@@ -249,7 +249,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { On = 1, ShadowsOnly = 3 }
 
     public struct ScriptableRenderContext { }
 
