@@ -37,9 +37,8 @@ namespace TrumpParodyEmotes
             // checked above it, so they are never held back.
             if (Time.time < nextQuote) return;
             
-            // Only the first pressed quote key in a frame counts. Plugin.QuoteKeys and
-            // Plugin.Quotes need at least seven entries.
-            for (var i = 0; i < 7; i++)
+            // Only the first pressed quote key in a frame counts.
+            for (var i = 0; i < Plugin.QuoteCount; i++)
             {
                 if (!Pressed(keyboard, Plugin.QuoteKeys[i].Value)) continue;
                 
