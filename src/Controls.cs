@@ -86,8 +86,8 @@ namespace TrumpParodyEmotes
             ownLine = text;
 
             // Hold the line until the clip is over (four seconds while no clip is loaded)
-            var visual = Clips.For(line);
-            ownLineUntil = Time.time + (visual != null ? Mathf.Max(4, visual.length) : 4);
+            var clip = Clips.For(line);
+            ownLineUntil = Time.time + (clip != null ? Mathf.Max(4, clip.length) : 4);
             
             Net.SendQuote(text, line);
         }
