@@ -31,7 +31,7 @@ namespace TrumpParodyEmotes
             SetLocalWearing(Plugin.WearOnJoin.Value);
             // A joiner asks the host for every look already worn; the host answers only that
             // sender.
-            if (!nm.IsServer) Send(0UL, KindRequest, 0, 0UL, false, "", 0);
+            if (!nm.IsServer) Send(NetworkManager.ServerClientId, KindRequest, 0, 0UL, false, "", 0);
         }
 
         internal static void SetLocalWearing(bool wearing)
@@ -59,7 +59,7 @@ namespace TrumpParodyEmotes
             if (nm == null || nm.CustomMessagingManager == null) return;
             // Clients send only to the host, which relays to everyone but itself and the owner,
             // who already applied it locally.
-            if (!nm.IsServer) { Send(0UL, kind, slot, owner, flag, text, line); return; }
+            if (!nm.IsServer) { Send(NetworkManager.ServerClientId, kind, slot, owner, flag, text, line); return; }
             foreach (ulong client in nm.ConnectedClientsIds)
                 if (client != nm.LocalClientId && client != owner)
                     Send(client, kind, slot, owner, flag, text, line);
