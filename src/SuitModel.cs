@@ -231,17 +231,17 @@ namespace TrumpParodyEmotes
         {
             // Height of spine.004 above the mean of the two feet. This throws if either dictionary
             // lacks one of these joints.
-            float Tall(Dictionary<string, Vector3> bd) => bd["spine.004"].y - (bd["foot.L"].y + bd["foot.R"].y) * 0.5f;
+            float Tall(Dictionary<string, Vector3> pose) => pose["spine.004"].y - (pose["foot.L"].y + pose["foot.R"].y) * 0.5f;
             
-            var bodies = body.bones;
+            var bodyBones = body.bones;
             var bodyBinds = body.sharedMesh.bindposes;
             
             // Bind poses are indexed in parallel with bones.
-            if (bodies.Length != bodyBinds.Length) throw new InvalidOperationException("bone and bind pose counts differ");
+            if (bodyBones.Length != bodyBinds.Length) throw new InvalidOperationException("bone and bind pose counts differ");
 
             var index = new Dictionary<string, int>();
-            for (var i = 0; i < bodies.Length; i++)
-                if (bodies[i] != null && !index.ContainsKey(bodies[i].name)) index[bodies[i].name] = i;
+            for (var i = 0; i < bodyBones.Length; i++)
+                if (bodyBones[i] != null && !index.ContainsKey(bodyBones[i].name)) index[bodyBones[i].name] = i;
             
             foreach (var bone in bones)
                 if (!index.ContainsKey(bone)) throw new InvalidOperationException("player has no skinned bone '" + bone + "'");
@@ -256,8 +256,8 @@ namespace TrumpParodyEmotes
             // FromBody is then the exact inverse of ToBody.
             right = (right - up * Vector3.Dot(right, up)).normalized;
             var forward = Vector3.Cross(right, up);
-            Vector3 ToBody(Vector3 bb) => new Vector3(Vector3.Dot(bb, right), Vector3.Dot(bb, up), Vector3.Dot(bb, forward));
-            Vector3 FromBody(Vector3 bc) => right * bc.x + up * bc.y + forward * bc.z;
+            Vector3 ToBody(Vector3 meshVector) => new Vector3(Vector3.Dot(meshVector, right), Vector3.Dot(meshVector, up), Vector3.Dot(meshVector, forward));
+            Vector3 FromBody(Vector3 bodyVector) => right * bodyVector.x + up * bodyVector.y + forward * bodyVector.z;
 
             var game = new Dictionary<string, Vector3>();
             foreach (var name in joints.Keys)
@@ -353,7 +353,7 @@ namespace TrumpParodyEmotes
             {
                 // Suit bone i maps to its body bone and bind pose, so the suit's vertices live in
                 // the body mesh's space, the space FromBody maps back to.
-                transforms[i] = bodies[index[bones[i]]];
+                transforms[i] = bodyBones[index[bones[i]]];
                 binds[i] = bodyBinds[index[bones[i]]];
             }
             
