@@ -221,9 +221,9 @@ namespace TrumpParodyEmotes
             int spine = Find("spine");
             int left = Find("arm.L_upper");
             int right = Find("arm.R_upper");
-            Transform transform = bone >= 0 ? bones[bone] : fallback;
+            Transform parent = bone >= 0 ? bones[bone] : fallback;
             // The bone's own turn taken out and the body's put back.
-            Quaternion rotation = Quaternion.Inverse(transform.rotation) * player.transform.rotation;
+            Quaternion rotation = Quaternion.Inverse(parent.rotation) * player.transform.rotation;
 
             binds = model.sharedMesh != null ? model.sharedMesh.bindposes : null;
             if (bone >= 0 && spine >= 0 && left >= 0 && right >= 0
@@ -244,9 +244,9 @@ namespace TrumpParodyEmotes
 
             var anchor = new GameObject("TrumpParody_" + boneName).transform;
             owned.Add(anchor.gameObject);
-            anchor.SetParent(transform, false);
+            anchor.SetParent(parent, false);
             anchor.localRotation = rotation;
-            Vector3 scale = transform.lossyScale;
+            Vector3 scale = parent.lossyScale;
             // Undoing the bone's world scale keeps HeadScale in body units; a scale of 0.5 becomes
             // 2, and near-zero axes stay 1.
             anchor.localScale = new Vector3(Inverse(scale.x), Inverse(scale.y), Inverse(scale.z));

@@ -65,17 +65,17 @@ namespace TrumpParodyEmotes
             if (player == null || player.gameplayCamera == null || !cameras.Contains(player.gameplayCamera)) return;
             
             moved = player.gameplayCamera;
-            var transform = moved.transform;
+            var cameraTransform = moved.transform;
             
-            savedPosition = transform.position;
-            savedRotation = transform.rotation;
+            savedPosition = cameraTransform.position;
+            savedRotation = cameraTransform.rotation;
             
             // Flattened so the selfie camera stays level whatever the pitch. The behind view uses
             // the camera's own backward direction.
             var forward = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized;
 
             var anchor = savedPosition;
-            var direction = view == View.Front ? forward : -transform.forward;
+            var direction = view == View.Front ? forward : -cameraTransform.forward;
             
             var distance = 2.4f;
             // Stops 0.1 short of a wall but never closer than 0.5, even for a nearer hit. A wall
@@ -84,11 +84,11 @@ namespace TrumpParodyEmotes
                     distance, StartOfRound.Instance.collidersAndRoomMask, QueryTriggerInteraction.Ignore))
                 distance = Mathf.Max(0.5f, wall.distance - 0.1f);
 
-            transform.position = anchor + direction * distance;
+            cameraTransform.position = anchor + direction * distance;
 
             // Aimed back at yourself, a little below the eyes
             if (view == View.Front)
-                transform.rotation = Quaternion.LookRotation(anchor + Vector3.down * 0.5f - transform.position);
+                cameraTransform.rotation = Quaternion.LookRotation(anchor + Vector3.down * 0.5f - cameraTransform.position);
         }
         
         private void End(ScriptableRenderContext context, List<Camera> cameras)
