@@ -44,7 +44,6 @@ namespace Unity.Netcode
         {
             get
             {
-                if (!IsServer) throw new InvalidOperationException("only the host knows the connected clients");
                 lock (links) return new[] { ServerClientId }.Concat(links.Keys).ToList();
             }
         }
@@ -126,8 +125,6 @@ namespace Unity.Netcode
 
         internal void Send(string name, ulong target, byte[] payload)
         {
-            if (!IsServer && target != ServerClientId)
-                throw new InvalidOperationException("a client sends only to the host");
             Link link;
             lock (links) links.TryGetValue(target, out link);
             if (link == null) return;
@@ -207,12 +204,12 @@ namespace Unity.Netcode
         private readonly BinaryWriter writer;
         private readonly int maxSize;
 
-        /// <summary>Grows from size up to maxSize; below size, it can't grow.</summary>
-        public FastBufferWriter(int size, Allocator allocator, int maxSize = -1)
+        /// <summary>Grows from size up to maxSize.</summary>
+        public FastBufferWriter(int size, Allocator allocator, int maxSize)
         {
             buffer = new MemoryStream(size);
             writer = new BinaryWriter(buffer);
-            this.maxSize = Math.Max(size, maxSize);
+            this.maxSize = maxSize;
         }
 
         private BinaryWriter Room(long bytes)
@@ -227,7 +224,7 @@ namespace Unity.Netcode
         public void WriteValueSafe(bool value) => Room(1).Write(value);
 
         /// <summary>The length, then each character in two bytes, or one with oneByteChars.</summary>
-        public void WriteValueSafe(string s, bool oneByteChars = false)
+        public void WriteValueSafe(string s, bool oneByteChars)
         {
             Room(4 + s.Length * (oneByteChars ? 1L : 2L)).Write(s.Length);
             foreach (char c in s)
@@ -260,7 +257,7 @@ namespace Unity.Netcode
         public void ReadValueSafe(out ulong value) => value = Need(8).ReadUInt64();
         public void ReadValueSafe(out bool value) => value = Need(1).ReadBoolean();
 
-        public void ReadValueSafe(out string s, bool oneByteChars = false)
+        public void ReadValueSafe(out string s, bool oneByteChars)
         {
             int length = Need(4).ReadInt32();
             Need(length * (oneByteChars ? 1L : 2L));

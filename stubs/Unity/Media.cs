@@ -1,7 +1,6 @@
 // Stand-in for Unity's audio, animator, immediate GUI, Input System keyboard and TextMeshPro
 // (parts of the engine that can't be had here). Nothing is heard or drawn: each keeps the state
 // that is set on it, and the GUI keeps the labels of the last OnGUI pass, so they can be read back.
-using System;
 using System.Collections.Generic;
 using UnityEngine.Audio;
 
@@ -9,8 +8,6 @@ namespace UnityEngine
 {
     public class AudioClip : Object
     {
-        private float[] data;
-
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
@@ -19,16 +16,11 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip
             {
-                name = name, samples = lengthSamples, channels = channels, frequency = frequency,
-                data = new float[lengthSamples * channels]
+                name = name, samples = lengthSamples, channels = channels, frequency = frequency
             };
 
-        public bool SetData(float[] values, int offsetSamples)
-        {
-            int start = offsetSamples * channels;
-            Array.Copy(values, 0, data, start, Math.Min(values.Length, data.Length - start));
-            return true;
-        }
+        // Nothing is heard here, so the samples are not kept.
+        public bool SetData(float[] values, int offsetSamples) => true;
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear }

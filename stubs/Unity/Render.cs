@@ -31,7 +31,7 @@ namespace UnityEngine
     public static class ImageConversion
     {
         /// <summary>Decodes a PNG or JPEG; the texture takes the image's size.</summary>
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable = false)
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
         {
             try
             {
@@ -184,7 +184,6 @@ namespace UnityEngine
     /// <summary>Axis-aligned in the world: the box's own turn is not taken into account.</summary>
     public class BoxCollider : Component
     {
-        public bool enabled = true;
         public Vector3 center;
         public Vector3 size = Vector3.one;
     }
@@ -198,7 +197,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        /// <summary>Sweeps a sphere against the enabled BoxColliders whose layer is in the mask and
+        /// <summary>Sweeps a sphere against the BoxColliders whose layer is in the mask and
         /// gives the nearest hit. A box the sphere starts in is not hit, as in Unity.</summary>
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
             float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -208,7 +207,7 @@ namespace UnityEngine
             direction = direction.normalized;
             foreach (var box in Engine.Live<BoxCollider>())
             {
-                if (!box.enabled || (layerMask & 1 << box.gameObject.layer) == 0) continue;
+                if ((layerMask & 1 << box.gameObject.layer) == 0) continue;
                 Vector3 c = box.transform.position + box.center;
                 Vector3 half = Vector3.Scale(box.size, box.transform.lossyScale) * 0.5f;
                 // The gap between the sphere at distance t and the box; convex in t, since the box is.
